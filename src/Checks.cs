@@ -182,8 +182,8 @@ public static class Checks
         var failed = new List<string>();
         try
         {
-            using var ctx = File.OpenRead(exe);
-            hash = Convert.ToHexString(SHA256.HashData(ctx)).ToLowerInvariant();
+            using var stream = File.OpenRead(exe);
+            hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
         }
         catch
         {
@@ -278,8 +278,8 @@ public static class Checks
             .Replace(@"\??\", "");
         try
         {
-            using var ctx = File.OpenRead(dos);
-            return Convert.ToHexString(SHA256.HashData(ctx)).ToLowerInvariant();
+            using var stream = File.OpenRead(dos);
+            return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
         }
         catch
         {
